@@ -1,0 +1,7 @@
+namespace BELVIVEL.Model
+{
+    public class ApiResponse
+    {
+        public string Result { get; set; }
+    }
+}
