@@ -16,7 +16,12 @@ namespace BELVIVEL.Tests
     {
         public LicenceValidatorTests()
         {
-            // Each test gets a new database, which DBA gives its schema.
+            UseNewDatabase();
+        }
+
+        // Each test gets a new database, which DBA gives its schema.
+        internal static void UseNewDatabase()
+        {
             DBA.SQLiteConnectionString = "Data Source=" + Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".db");
         }
 
