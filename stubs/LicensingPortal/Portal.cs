@@ -59,13 +59,14 @@ namespace LicensingPortal
         {
             var request = context.Request;
             var response = context.Response;
-            string machineName = "-", globalIp = "-", body = "";
+            string machineName = "-", globalIp = "-", result = "";
             if (request.HttpMethod != "POST" || request.Url.AbsolutePath != "/api/licence/register")
             {
                 response.StatusCode = 404;
             }
             else
             {
+                string body;
                 using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
                 {
                     body = reader.ReadToEnd();
@@ -82,11 +83,11 @@ namespace LicensingPortal
                         machineName = json.RootElement.GetProperty("MachineName").GetString();
                         globalIp = json.RootElement.GetProperty("GlobalIp").GetString();
                     }
-                    body = "{\"Result\":\"L\"}"; // Invalid and expired licence key: the stand-in refuses every licence
+                    result = "{\"Result\":\"L\"}"; // Invalid and expired licence key: the stand-in refuses every licence
                 }
             }
-            Console.WriteLine(machineName + " " + globalIp + " " + request.Url.AbsolutePath + " -> " + response.StatusCode + (response.StatusCode == 200 ? " " + body : ""));
-            byte[] answer = Encoding.UTF8.GetBytes(response.StatusCode == 200 ? body : "");
+            Console.WriteLine(machineName + " " + globalIp + " " + request.Url.AbsolutePath + " -> " + response.StatusCode + " " + result);
+            byte[] answer = Encoding.UTF8.GetBytes(result);
             response.OutputStream.Write(answer, 0, answer.Length);
             response.Close();
         }
