@@ -58,8 +58,8 @@ namespace BELVIVEL
         {
             try
             {
-                var eventdata = new { EventType = eventType, Message = message, EventTime = DateTime.Now.ToString("o") };
-                await WriteToDatabaseAsync("INSERT INTO EventLog (EventType, Message, EventTime) VALUES (@EventType, @Message, @EventTime)", eventdata);
+                var eventData = new { EventType = eventType, Message = message, EventTime = DateTime.Now.ToString("o") };
+                await WriteToDatabaseAsync("INSERT INTO EventLog (EventType, Message, EventTime) VALUES (@EventType, @Message, @EventTime)", eventData);
             }
             catch (Exception ex)
             {

@@ -291,8 +291,8 @@ namespace BELVIVEL
         {
             try
             {
-                var incertdata = new { IdentityName = identityName, LicenceKey = licenceKey };
-                await DBA.WriteToDatabaseAsync("INSERT INTO LicenceValidate (IdentityName, LicenceKey) VALUES (@IdentityName, @LicenceKey)", incertdata);
+                var insertData = new { IdentityName = identityName, LicenceKey = licenceKey };
+                await DBA.WriteToDatabaseAsync("INSERT INTO LicenceValidate (IdentityName, LicenceKey) VALUES (@IdentityName, @LicenceKey)", insertData);
             }
             catch (Exception ex)
             {
